@@ -155,7 +155,7 @@ namespace Vector.DaVinci.Workflow.Control.Api
         private static void PatchSavedFile(string fileName)
         {
             var compiledXsl = new System.Xml.Xsl.XslCompiledTransform(/*enableDebugging*/ true);
-            compiledXsl.Load(typeof(StripEmptyElements));
+            compiledXsl.Load(System.Xml.XmlReader.Create(typeof(ModelAbstraction).Assembly.GetManifestResourceStream("StripEmptyElements.xslt")));
             
             using( var temp = new Framework.Common.TempFile())
             {

@@ -59,7 +59,7 @@ namespace Vector.DaVinci.Vase
                 using (var userVarFileStream = File.OpenRead(fileName))
                 {
                     // Determine schema file path
-                    string schemaFile = string.Format("{0}\\Schema\\{1}", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), VaseSymbols.UserVariableSchemaFile);
+                    string schemaFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Schema", VaseSymbols.UserVariableSchemaFile);
                     if (string.IsNullOrEmpty(schemaFile))
                     {
                         ErrorRecordStore.Instance.Add(ErrorRecordItemFactory.Error(ErrorId.VaseUserVarXmlSchemaFilenameNull, null, schemaFile));
