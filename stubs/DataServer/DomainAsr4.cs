@@ -1,6 +1,7 @@
 // Stand-in for Vector's AUTOSAR 4 data server (GenTool_CsDataServerDomAsr4), which is not available
 // here: a domain loads .arxml files as XML, and its model finds elements by their SHORT-NAME path,
-// renames them and lists the references that name no loaded element.
+// renames them (which marks their file changed) and lists the references that name no loaded
+// element; the domain saves the changed files.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -78,6 +79,7 @@ namespace GenTool_CsDataServerDomAsr4
         {
             FilePath = filePath;
             Document = document;
+            Document.Changed += (sender, e) => Dirty = true;
         }
     }
 

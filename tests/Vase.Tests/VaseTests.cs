@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
+using Vector.DaVinci.Workflow.Control.Api;
+using Vector.DaVinci.Workflow.ErrorHandling;
 using Xunit;
 
 namespace Vector.DaVinci.Vase.Tests
@@ -71,6 +73,14 @@ namespace Vector.DaVinci.Vase.Tests
                 process.WaitForExit();
                 return (process.ExitCode, output);
             }
+        }
+
+        /// <summary>
+        /// Reads a file of the test's directory.
+        /// </summary>
+        private string Read(string name)
+        {
+            return File.ReadAllText(Path.Combine(m_dir, name));
         }
 
         /// <summary>
@@ -222,6 +232,60 @@ namespace Vector.DaVinci.Vase.Tests
         {
             Assert.Matches(@"0 error\(s\), run time \d+\.\d+ s", Run(null, "-v", "-y", "ok.py").Output);
             Assert.Matches(@"1 error\(s\), run time", Run(null, "-v", "-a", "a.arxml").Output);
+        }
+
+        [Fact]
+        public void PostfixSavesOnlyTheChangedCopyStrippedOfEmptyElements()
+        {
+            string a = Read("a.arxml"), b = Read("b.arxml");
+            Write("rename.py", "model.Find('/Pkg/CompA').ShortName = 'CompNew'\nprint(list(model.UnresolvedReferences))");
+
+            var (exitCode, output) = Run(null, "-a", "a.arxml", "-a", "b.arxml", "-p", "new", "-y", "rename.py");
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains("['/Pkg/CompA', '/Pkg/Missing']", output);
+            Assert.Contains("<SHORT-NAME>CompNew</SHORT-NAME>", Read("a_new.arxml"));
+            Assert.DoesNotContain("DESC", Read("a_new.arxml"));
+            Assert.False(File.Exists(Path.Combine(m_dir, "b_new.arxml")));
+            Assert.Equal(a, Read("a.arxml"));
+            Assert.Equal(b, Read("b.arxml"));
+        }
+
+        [Fact]
+        public void PostfixReportsSavedCopyThatBreaksTheSchema()
+        {
+            Write("rename.py", "model.Find('/Pkg/CompA').ShortName = '9 bad'");
+
+            AssertFails("SchemaValidatationError", "-a", "a.arxml", "-p", "new", "-y", "rename.py");
+            Assert.Contains("<SHORT-NAME>9 bad</SHORT-NAME>", Read("a_new.arxml"));
+        }
+
+        [Fact]
+        public void ModelControlSavesChangedFilesAsALibrary()
+        {
+            string b = Path.Combine(m_dir, "b.arxml");
+            var control = new AutosarModelControl();
+            control.LoadFiles(new[] { Path.Combine(m_dir, "a.arxml"), b });
+
+            control.Model.Find("/Pkg/CompA").ShortName = "CompNew";
+            control.Save();
+
+            Assert.Equal(new[] { "/Pkg/CompA", "/Pkg/Missing" }, control.UnresolvedReferences);
+            Assert.Contains("<SHORT-NAME>CompNew</SHORT-NAME>", Read("a.arxml"));
+            Assert.DoesNotContain("DESC", Read("a.arxml"));
+            Assert.False(File.Exists(b));
+            Assert.Equal(0, ErrorRecordStore.Instance.NumberOfErrors);
+        }
+
+        [Fact]
+        public void WithoutPostfixNoFileIsWritten()
+        {
+            string a = Read("a.arxml");
+            Write("rename.py", "model.Find('/Pkg/CompA').ShortName = 'CompNew'");
+
+            Assert.Equal(0, Run(null, "-a", "a.arxml", "-y", "rename.py").ExitCode);
+            Assert.Equal(a, Read("a.arxml"));
+            Assert.Equal(4, Directory.GetFiles(m_dir).Length);
         }
     }
 }

@@ -397,7 +397,7 @@ namespace Vector.DaVinci.Vase
                     return false;
                 }
 
-                string destFilename = parentPath + "\\" + fileNameWithoutExt + "_" + postfix + ext;
+                string destFilename = Path.Combine(parentPath, fileNameWithoutExt + "_" + postfix + ext);
                 if (File.Exists(destFilename))
                 {
                     File.Delete(destFilename);
