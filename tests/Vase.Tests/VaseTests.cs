@@ -86,11 +86,13 @@ namespace Vector.DaVinci.Vase.Tests
         /// <summary>
         /// Runs Vase and checks that it fails with the given error.
         /// </summary>
-        private void AssertFails(string errorId, params string[] args)
+        /// <returns>What Vase printed.</returns>
+        private string AssertFails(string errorId, params string[] args)
         {
             var (exitCode, output) = Run(null, args);
             Assert.True(exitCode > 0, output);
             Assert.Contains("Error " + errorId + ":", output);
+            return output;
         }
 
         [Fact]
@@ -158,8 +160,7 @@ namespace Vector.DaVinci.Vase.Tests
             Write("raise.py", "raise ValueError('boom')");
 
             AssertFails("VaseArgParsingFailedPythonCompilation", "-y", "syntax.py");
-            AssertFails("VaseArgParsingFailedPythonExecution", "-y", "raise.py");
-            Assert.Contains("ValueError: boom", Run(null, "-y", "raise.py").Output);
+            Assert.Contains("ValueError: boom", AssertFails("VaseArgParsingFailedPythonExecution", "-y", "raise.py"));
         }
 
         [Fact]
