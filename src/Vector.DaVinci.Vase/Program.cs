@@ -56,13 +56,13 @@ namespace Vector.DaVinci.Vase
                     return "";
                 }
 
-                var titleAttribute = attributes[0] as AssemblyFileVersionAttribute;
-                if (titleAttribute == null)
+                var fileVersionAttribute = attributes[0] as AssemblyFileVersionAttribute;
+                if (fileVersionAttribute == null)
                 {
                     return "";
                 }
 
-                return titleAttribute.Version;
+                return fileVersionAttribute.Version;
             }
         }
 
@@ -270,8 +270,8 @@ namespace Vector.DaVinci.Vase
                     }
                     catch (Exception pythonScriptException)
                     {
-                        string pythonPythonError = scriptEngine.GetService<ExceptionOperations>().FormatException(pythonScriptException);
-                        ErrorRecordStore.Instance.Add(ErrorRecordItemFactory.Error(ErrorId.VaseArgParsingFailedPythonExecution, null, pythonPythonError));
+                        string pythonExecutionError = scriptEngine.GetService<ExceptionOperations>().FormatException(pythonScriptException);
+                        ErrorRecordStore.Instance.Add(ErrorRecordItemFactory.Error(ErrorId.VaseArgParsingFailedPythonExecution, null, pythonExecutionError));
                     }
                 }
             }

@@ -53,7 +53,7 @@ namespace Vector.DaVinci.Workflow.Control.Api
 
         internal static string XmlNamespace => @"http://www.w3.org/XML/1998/namespace";
 
-        internal static string AutorsarSchema => @"AUTOSAR_00049.xsd";
+        internal static string AutosarSchema => @"AUTOSAR_00049.xsd";
 
         internal static string XmlSchema => @"xml.xsd";
 
@@ -88,7 +88,7 @@ namespace Vector.DaVinci.Workflow.Control.Api
 
         public void Save()
         {
-            System.Collections.Generic.IList<string> emptyFileNames = new System.Collections.Generic.List<string>();
+            System.Collections.Generic.IList<string> unchangedFileNames = new System.Collections.Generic.List<string>();
             System.Collections.Generic.IList<string> dirtyFileNames = new System.Collections.Generic.List<string>();
             
             foreach (var file in Domain.Files)
@@ -96,7 +96,7 @@ namespace Vector.DaVinci.Workflow.Control.Api
                 if (file.Dirty)
                     dirtyFileNames.Add(file.FilePath);
                 else
-                    emptyFileNames.Add(file.FilePath);
+                    unchangedFileNames.Add(file.FilePath);
             }
             
             Domain.Save();
@@ -109,7 +109,7 @@ namespace Vector.DaVinci.Workflow.Control.Api
                 ValidateSavedFile(fileName);
             }
             
-            foreach (var fileName in emptyFileNames)
+            foreach (var fileName in unchangedFileNames)
             {
                 if (!string.IsNullOrEmpty(fileName))
                 {
@@ -172,7 +172,7 @@ namespace Vector.DaVinci.Workflow.Control.Api
             {
                 string assemblyDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 settings.Schemas.Add(LoaderSymbols.AutosarXmlNamespace, Framework.Common.StringUtilities.AppendWithBackslash(assemblyDir,
-                    LoaderSymbols.SchemaDir, LoaderSymbols.AutorsarSchema));
+                    LoaderSymbols.SchemaDir, LoaderSymbols.AutosarSchema));
                 settings.Schemas.Add(LoaderSymbols.XmlNamespace, Framework.Common.StringUtilities.AppendWithBackslash(assemblyDir, 
                     LoaderSymbols.SchemaDir, LoaderSymbols.XmlSchema));
             }
