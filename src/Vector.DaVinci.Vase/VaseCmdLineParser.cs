@@ -339,9 +339,9 @@ namespace Vector.DaVinci.Vase
 
       private static void IgnoreRubbish(IEnumerator<string> myEnumerator)
       {
-         if ((myEnumerator.Current != null))
+         if (myEnumerator.Current != null)
          {
-            if ((myEnumerator.Current.Equals(@"") || myEnumerator.Current.Equals(@"=")))
+            if (myEnumerator.Current.Equals(@"") || myEnumerator.Current.Equals(@"="))
             {
                myEnumerator.MoveNext();
             }
@@ -394,10 +394,6 @@ namespace Vector.DaVinci.Vase
          CommandLineParameterInstance parameterValue;
          if (!FindFailedMultiplicities().Any() && m_cmdParams.TryGetValue(what, out parameterValue))
          {
-             if(FindFailedMultiplicities().Any())
-            {
-               return new HashSet<string>();
-            }
             return parameterValue.StringCollection();
          }
          return new HashSet<string>();
@@ -412,7 +408,7 @@ namespace Vector.DaVinci.Vase
             {
                return @"";
             }
-            return parameterValue.Values[0] as string;
+            return parameterValue.Values[0];
          }
          return @"";
       }
